@@ -206,6 +206,15 @@ namespace monoRensaRiaClient
 		}
 
 		/// <summary>
+		/// Hands the pinned buffers to the glue for the session, with the directions the
+		/// restrictions allow.
+		/// </summary>
+		public static void InitClipboard(bool toGuest, bool toClient)
+		{
+			SpiceGlue.InitClipboard(toGuest, toClient, guestClipboard.AddrOfPinnedObject(), hostClipboard.AddrOfPinnedObject());
+		}
+
+		/// <summary>
 		/// The timer is only started when the request reports 1; it polls every 50 ms and stops
 		/// itself on the first tick that sees data.
 		/// </summary>

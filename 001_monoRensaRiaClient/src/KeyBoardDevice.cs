@@ -18,13 +18,13 @@ namespace monoRensaRiaClient
             // are held while the later key is pressed. An empty array sends nothing.
             for (int i = 0; i < hwcodes.Length; i++)
             {
-                SpiceGlue.SpiceGlibGlue_SpiceKeyEvent(1, hwcodes[i]);
+                SpiceGlue.SpiceKeyEvent(1, hwcodes[i]);
             }
 
             // Releases go in the same order as the presses, not reversed.
             for (int i = 0; i < hwcodes.Length; i++)
             {
-                SpiceGlue.SpiceGlibGlue_SpiceKeyEvent(0, hwcodes[i]);
+                SpiceGlue.SpiceKeyEvent(0, hwcodes[i]);
             }
         }
 

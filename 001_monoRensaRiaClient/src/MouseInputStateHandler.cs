@@ -109,7 +109,7 @@ namespace monoRensaRiaClient
             if (guestMousePosition.X != guestMousePositionPrevious.X ||
                 guestMousePosition.Y != guestMousePositionPrevious.Y)
             {
-                SpiceGlue.SpiceGlibGlueMotionEvent(guestMousePosition.X,
+                SpiceGlue.SpiceMotionEvent(guestMousePosition.X,
                     guestMousePosition.Y, thisMask);
             }
 
@@ -125,7 +125,7 @@ namespace monoRensaRiaClient
                         mouseStatePrevious.ScrollWheelValue ?
                             (short)0 : (short)1;
 
-                SpiceGlue.SpiceGlibGlueScrollEvent(thisMask, direction);
+                SpiceGlue.SpiceScrollEvent(thisMask, direction);
             }
 
             // Test for mouse buttons
@@ -139,7 +139,7 @@ namespace monoRensaRiaClient
                                         MOUSE_BUTTON_LEFT,thisMask,
                                             1);
 
-                SpiceGlue.SpiceGlibGlueButtonEvent(
+                SpiceGlue.SpiceButtonEvent(
                         guestMousePosition.X, guestMousePosition.Y,
                         MOUSE_BUTTON_LEFT,
                         thisMask, 1
@@ -150,7 +150,7 @@ namespace monoRensaRiaClient
             if (mouseStateCurrent.LeftButton == ButtonState.Released &&
                 mouseStatePrevious.LeftButton == ButtonState.Pressed)
             {
-                SpiceGlue.SpiceGlibGlueButtonEvent(
+                SpiceGlue.SpiceButtonEvent(
                         guestMousePosition.X, guestMousePosition.Y,
                         MOUSE_BUTTON_LEFT,
                         thisMask, 0
@@ -161,7 +161,7 @@ namespace monoRensaRiaClient
             if (mouseStateCurrent.MiddleButton == ButtonState.Pressed &&
                 mouseStatePrevious.MiddleButton == ButtonState.Released)
             {
-                SpiceGlue.SpiceGlibGlueButtonEvent(
+                SpiceGlue.SpiceButtonEvent(
                         guestMousePosition.X, guestMousePosition.Y,
                         MOUSE_BUTTON_MIDDLE,
                         thisMask, 1
@@ -170,7 +170,7 @@ namespace monoRensaRiaClient
             if (mouseStateCurrent.MiddleButton == ButtonState.Released &&
                 mouseStatePrevious.MiddleButton == ButtonState.Pressed)
             {
-                SpiceGlue.SpiceGlibGlueButtonEvent(
+                SpiceGlue.SpiceButtonEvent(
                         guestMousePosition.X, guestMousePosition.Y,
                         MOUSE_BUTTON_MIDDLE,
                         thisMask, 0
@@ -180,7 +180,7 @@ namespace monoRensaRiaClient
             if (mouseStateCurrent.RightButton == ButtonState.Pressed &&
                 mouseStatePrevious.RightButton == ButtonState.Released)
             {
-                SpiceGlue.SpiceGlibGlueButtonEvent(
+                SpiceGlue.SpiceButtonEvent(
                         guestMousePosition.X, guestMousePosition.Y,
                         MOUSE_BUTTON_RIGHT,
                         thisMask, 1
@@ -190,7 +190,7 @@ namespace monoRensaRiaClient
             if (mouseStateCurrent.RightButton == ButtonState.Released &&
                 mouseStatePrevious.RightButton == ButtonState.Pressed)
             {
-                SpiceGlue.SpiceGlibGlueButtonEvent(
+                SpiceGlue.SpiceButtonEvent(
                         guestMousePosition.X, guestMousePosition.Y,
                         MOUSE_BUTTON_RIGHT,
                         thisMask, 0

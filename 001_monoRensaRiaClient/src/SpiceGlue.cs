@@ -103,6 +103,16 @@ namespace monoRensaRiaClient
             return utf8bytes;
         }
 
+        public unsafe static short Connect(string host, string port, string tp, string ws, string pw, string cf, string cs, int sound)
+        {
+            fixed (byte* h = toUTF8NullTerminatedBytes(host), p = toUTF8NullTerminatedBytes(port), t = toUTF8NullTerminatedBytes(tp),
+                         w = toUTF8NullTerminatedBytes(ws), k = toUTF8NullTerminatedBytes(pw), f = toUTF8NullTerminatedBytes(cf),
+                         c = toUTF8NullTerminatedBytes(cs))
+            {
+                return SpiceGlibGlue_Connect(h, p, t, w, k, f, c, sound);
+            }
+        }
+
         public static void MainLoop()
         {
             SpiceGlibGlue_MainLoop();

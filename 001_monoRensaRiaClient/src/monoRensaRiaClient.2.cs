@@ -1,12 +1,8 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using monoRensaRiaClient.Localization;
 using monoRensaRiaClient.Screens;
-using monoRensaRiaClient.Utils;
-using RensaRiaClient;
 using Newtonsoft.Json;
 using System.Timers;
-using monoRensaRiaClient.HTTP;
 using monoRensaRiaClient.gui;
 using System.Collections.Concurrent;
 

@@ -2,7 +2,6 @@ using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
@@ -453,7 +452,7 @@ public monoRensaRiaClient()
 		/// Sets programExiting first, because the retry loops in FlexManager poll it to stop
 		/// waiting for a booting desktop.
 		/// </summary>
-		protected override void OnExiting(object sender, EventArgs args)
+		protected override void OnExiting(object sender, ExitingEventArgs args)
 		{
 			Program.log.Warn("rensaRiaClient Exiting");
 			Global.programExiting = true;

@@ -280,7 +280,7 @@ namespace monoRensaRiaClient.Screens
                 {
                     Global.SaveConfigToFile(); // If we can't write the file, show error (probably security)
                     // The screen changes only after a successful write.
-                    game.goToScreenState(ScreenState.connectingManager);
+                    game.goToScreenState(monoRensaRiaClient.ScreenState.connectingManager);
                 }
                 catch (Exception exc)
                 {
@@ -330,7 +330,7 @@ namespace monoRensaRiaClient.Screens
 
         private void Cancel()
         {
-            game.goToScreenState(ScreenState.connectingManager);
+            game.goToScreenState(monoRensaRiaClient.ScreenState.connectingManager);
         }
 
         public override void LoadContent(ContentManager Content)
@@ -413,8 +413,8 @@ namespace monoRensaRiaClient.Screens
         public override void enterScreen()
         {
             base.enterScreen();
-            game.graphics.PreferredBackBufferWidth = monoRensaRiaClient.WIDTH;
-            game.graphics.PreferredBackBufferHeight = monoRensaRiaClient.HEIGHT;
+            game.graphics.PreferredBackBufferWidth = WIDTH;
+            game.graphics.PreferredBackBufferHeight = HEIGHT;
             game.graphics.ApplyChanges();
             game.Window.AllowUserResizing = false;
             // The cursor is shown here so the form can take input.

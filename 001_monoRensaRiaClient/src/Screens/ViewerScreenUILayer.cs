@@ -101,14 +101,14 @@ namespace monoRensaRiaClient.Screens
 				menuEntries [1].ClickHandler = delegate(Button b) {
 					Program.log.Debug ("LeaveFullscreen pressed.");
 					theScreen.mainScreenRequestEndFullScreen ();
-					game.goToScreenState (ScreenState.main);
+					game.goToScreenState (monoRensaRiaClient.ScreenState.main);
 				};
 			} else {
 				menuEntries [1].Texture = enterFullScreenButtonTexture;
 				menuEntries [1].ClickHandler = delegate(Button b) {
 					Program.log.Debug ("EnterFullscreen pressed.");
 					theScreen.mainScreenRequestFullScreen ();
-					game.goToScreenState (ScreenState.main);
+					game.goToScreenState (monoRensaRiaClient.ScreenState.main);
 				};
 			}
 		}
@@ -164,7 +164,7 @@ namespace monoRensaRiaClient.Screens
 			showMenuButton.InitialY = -21;
 			showMenuButton.YHoverDisplacement = 20;
 			showMenuButton.ClickHandler = delegate(Button b) {
-				game.goToScreenState(ScreenState.menuOnMain);
+				game.goToScreenState(monoRensaRiaClient.ScreenState.menuOnMain);
 			};
 
 			titleLabel = new Label (widgetsLayer);
@@ -194,7 +194,7 @@ namespace monoRensaRiaClient.Screens
 			newItem.ClickHandler = delegate(Button b) {
 				Program.log.Debug ("FullScreen pressed.");
 				theScreen.mainScreenRequestFullScreen ();
-				game.goToScreenState(ScreenState.main);
+				game.goToScreenState(monoRensaRiaClient.ScreenState.main);
 			};
 
 			newItem = new Button (widgetsLayer);
@@ -203,7 +203,7 @@ namespace monoRensaRiaClient.Screens
 			newItem.ClickHandler = delegate(Button b) {
 				Program.log.Debug ("Minimize pressed.");
 				theScreen.mainScreenRequestMinimizeScreen();
-				game.goToScreenState(ScreenState.main);
+				game.goToScreenState(monoRensaRiaClient.ScreenState.main);
 			};
 
 			newItem = new Button (widgetsLayer);
@@ -211,7 +211,7 @@ namespace monoRensaRiaClient.Screens
 			newItem.rectangle = new Rectangle (200, 0, 110, BUTTON_HEIGHT);
 			newItem.ClickHandler = delegate(Button b) {
 				Viewer.KeyBoardDevice.sendKeyPresses (Viewer.KeyBoardDevice.ESC);
-				game.goToScreenState(ScreenState.main);
+				game.goToScreenState(monoRensaRiaClient.ScreenState.main);
 			};
 
 			newItem = new Button (widgetsLayer);
@@ -219,7 +219,7 @@ namespace monoRensaRiaClient.Screens
 			newItem.rectangle = new Rectangle (200, 0, 110, BUTTON_HEIGHT);
 			newItem.ClickHandler = delegate(Button b) {
 				Viewer.KeyBoardDevice.sendKeyPresses (Viewer.KeyBoardDevice.TAB);
-				game.goToScreenState(ScreenState.main);
+				game.goToScreenState(monoRensaRiaClient.ScreenState.main);
 			};
 
 			newItem = new Button (widgetsLayer);
@@ -227,7 +227,7 @@ namespace monoRensaRiaClient.Screens
 			newItem.rectangle = new Rectangle (200, 0, 110, BUTTON_HEIGHT);
 			newItem.ClickHandler = delegate(Button b) {
 				Viewer.KeyBoardDevice.sendKeyPresses (Viewer.KeyBoardDevice.Q);
-				game.goToScreenState(ScreenState.main);
+				game.goToScreenState(monoRensaRiaClient.ScreenState.main);
 			};
 
 			newItem = new Button (widgetsLayer);
@@ -235,7 +235,7 @@ namespace monoRensaRiaClient.Screens
 			newItem.rectangle = new Rectangle (200, 0, 110, BUTTON_HEIGHT);
 			newItem.ClickHandler = delegate(Button b) {
 				Viewer.KeyBoardDevice.sendKeyPresses (Viewer.KeyBoardDevice.F9);
-				game.goToScreenState(ScreenState.main);
+				game.goToScreenState(monoRensaRiaClient.ScreenState.main);
 			};
 
 			newItem = new Button (widgetsLayer);
@@ -243,7 +243,7 @@ namespace monoRensaRiaClient.Screens
 			newItem.rectangle = new Rectangle (200, 0, 110, BUTTON_HEIGHT);
 			newItem.ClickHandler = delegate(Button b) {
 				Viewer.KeyBoardDevice.sendKeyPresses (Viewer.KeyBoardDevice.F10);
-				game.goToScreenState(ScreenState.main);
+				game.goToScreenState(monoRensaRiaClient.ScreenState.main);
 			};
 
 			newItem = new Button (widgetsLayer);
@@ -251,7 +251,7 @@ namespace monoRensaRiaClient.Screens
 			newItem.rectangle = new Rectangle (200, 0, 110, BUTTON_HEIGHT);
 			newItem.ClickHandler = delegate(Button b) {
 				Viewer.KeyBoardDevice.sendKeyPresses (Viewer.KeyBoardDevice.F11);
-				game.goToScreenState(ScreenState.main);
+				game.goToScreenState(monoRensaRiaClient.ScreenState.main);
 			};
 
 			newItem = new Button (widgetsLayer);
@@ -259,7 +259,7 @@ namespace monoRensaRiaClient.Screens
 			newItem.rectangle = new Rectangle (200, 0, 110, BUTTON_HEIGHT);
 			newItem.ClickHandler = delegate(Button b) {
 				Viewer.KeyBoardDevice.sendKeyPresses (Viewer.KeyBoardDevice.F12);
-				game.goToScreenState(ScreenState.main);
+				game.goToScreenState(monoRensaRiaClient.ScreenState.main);
 			};
 			
 			printerMessage = new Label (widgetsLayer);

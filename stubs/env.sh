@@ -1,0 +1,21 @@
+#!/usr/bin/env bash
+# Prepares this machine to stand in for macOS, then runs the command it is given:
+#   stubs/env.sh dotnet test rensaRia.slnx
+#   stubs/env.sh dotnet 001_monoRensaRiaClient/bin/Debug/net10.0/rensaRiaClient.dll [options]
+# - the local CA and the stand-in servers' certificate (stubs/certs.sh), trusted through SSL_CERT_FILE;
+# - portal.example pointed at this machine in /etc/hosts (needs root);
+# - an X display: Xvfb on :99 when DISPLAY is not set; no sound card (ALSOFT_DRIVERS=null).
+set -eu
+here=$(cd "$(dirname "$0")" && pwd)
+sh "$here/certs.sh" >/dev/null 2>&1
+export SSL_CERT_FILE="$here/certs/bundle.pem"
+grep -q "portal.example" /etc/hosts || echo "127.0.0.1 portal.example" >> /etc/hosts
+export ALSOFT_DRIVERS=null
+if [ -z "${DISPLAY:-}" ]; then
+    export DISPLAY=:99
+    if ! xdpyinfo -display :99 >/dev/null 2>&1 && [ ! -e /tmp/.X11-unix/X99 ]; then
+        Xvfb :99 -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 &
+        sleep 2
+    fi
+fi
+exec "$@"
