@@ -10,6 +10,8 @@ here=$(cd "$(dirname "$0")" && pwd)
 sh "$here/certs.sh" >/dev/null 2>&1
 export SSL_CERT_FILE="$here/certs/bundle.pem"
 grep -q "portal.example" /etc/hosts || echo "127.0.0.1 portal.example" >> /etc/hosts
+# macOS always has the user's Application Support folder; here its stand-in is ~/.config.
+mkdir -p "${XDG_CONFIG_HOME:-$HOME/.config}"
 export ALSOFT_DRIVERS=null
 if [ -z "${DISPLAY:-}" ]; then
     export DISPLAY=:99
