@@ -4,6 +4,7 @@
 #   stubs/env.sh dotnet 001_monoRensaRiaClient/bin/Debug/net10.0/rensaRiaClient.dll [options]
 # - the local CA and the stand-in servers' certificate (stubs/certs.sh), trusted through SSL_CERT_FILE;
 # - portal.example pointed at this machine in /etc/hosts (needs root);
+# - printers and USB devices of this machine for the glue stand-in, and its log file;
 # - an X display: Xvfb on :99 when DISPLAY is not set; no sound card (ALSOFT_DRIVERS=null).
 set -eu
 here=$(cd "$(dirname "$0")" && pwd)
@@ -13,6 +14,10 @@ grep -q "portal.example" /etc/hosts || echo "127.0.0.1 portal.example" >> /etc/h
 # macOS always has the user's Application Support folder; here its stand-in is ~/.config.
 mkdir -p "${XDG_CONFIG_HOME:-$HOME/.config}"
 export ALSOFT_DRIVERS=null
+# This machine's printers and USB devices, and the glue stand-in's log (stubs/spiceglue/spiceglue.h).
+export SPICEGLUE_PRINTERS="${SPICEGLUE_PRINTERS-Office Laser;Lab Inkjet}"
+export SPICEGLUE_USB="${SPICEGLUE_USB-Flash Drive=0781:5567;Webcam=046d:0825}"
+export SPICEGLUE_LOG="${SPICEGLUE_LOG:-${TMPDIR:-/tmp}/spiceglue.log}"
 if [ -z "${DISPLAY:-}" ]; then
     export DISPLAY=:99
     if ! xdpyinfo -display :99 >/dev/null 2>&1 && [ ! -e /tmp/.X11-unix/X99 ]; then

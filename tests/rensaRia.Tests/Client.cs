@@ -13,11 +13,12 @@ namespace rensaRia.Tests
 	{
 		public static readonly string Home = Directory.CreateTempSubdirectory("rensaRia-home-").FullName;
 		public static string LogFile => Path.Combine(Home, "Library", "Logs", "rensaRiaClient.log");
+		public static readonly string GlueLog = Environment.GetEnvironmentVariable("SPICEGLUE_LOG");
 
 		static Client()
 		{
 			Environment.SetEnvironmentVariable("HOME", Home);
-			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Home, ".config")).FullName);
 		}
 
 		public static void Run(params string[] args)
