@@ -178,9 +178,11 @@ class Global {
 				for (; commonL < rk.Length - 1; commonL++) { xw.WriteStartElement(rk[commonL]); l.Add(rk[commonL]); }
 				xw.WriteAttributeString(rk[rk.Length - 1], v);
 			}
-			// Leaves the outermost element (Configuration) open so the SharedPrinters block is
-			// written inside it; WriteEndDocument then closes whatever is still open.
+			// Leaves the outermost element (Configuration) open, or opens it when there were no
+			// settings, so the SharedPrinters block is written inside it; WriteEndDocument then
+			// closes whatever is still open.
 			while (l.Count > 1) { xw.WriteEndElement(); l.RemoveAt(l.Count - 1); }
+			if (l.Count == 0) xw.WriteStartElement("Configuration");
 			xw.WriteStartElement("SharedPrinters");
 			// One <name> text element per printer; ReadConfigFromFile reads these back through
 			// SHARED_PRINTER_KEY.
