@@ -8,15 +8,10 @@ namespace rensaRia.Tests
 	/// <summary>The host's side of a session: the application menu, the keyboard and the clipboard.</summary>
 	public class HostTests
 	{
-		// A game no longer referenced is finalized by MonoGame on the finalizer thread, which here can
-		// end the process with an X error (BadDrawable) while the next client draws: the games are kept.
-		internal static readonly List<Game> Kept = new List<Game>();
-
 		/// <summary>A client started in direct mode, once its viewer has entered the session.</summary>
 		internal static RunningClient Start(params string[] args)
 		{
 			var client = new RunningClient(new[] { "-h", "127.0.0.1", "-p", "5900" }.Concat(args).ToArray());
-			Kept.Add(client.Game);
 			client.WaitFor(Game.ScreenState.main);
 			// The state is main before the viewer's enterScreen has run; the keyboard monitor and the
 			// clipboard are set up there, the clipboard last.

@@ -16,6 +16,9 @@ namespace rensaRia.Tests
 		// MonoGame keeps the thread of its first game as its UI thread: every client runs on it.
 		static readonly System.Collections.Concurrent.BlockingCollection<Action> uiQueue = StartUiThread();
 		readonly ManualResetEventSlim ended = new ManualResetEventSlim();
+		// A game that is finalized destroys its window and GL context on another thread, which X
+		// answers with a fatal error while the next client draws: each game is kept.
+		static readonly List<Game> kept = new List<Game>();
 		readonly long glueLogStart = new FileInfo(Client.GlueLog).Exists ? new FileInfo(Client.GlueLog).Length : 0;
 
 		static System.Collections.Concurrent.BlockingCollection<Action> StartUiThread()
@@ -36,6 +39,7 @@ namespace rensaRia.Tests
 			typeof(AppDelegate).GetField("game", Any).SetValue(null, null);
 			uiQueue.Add(() => { try { Client.Run(args); } finally { ended.Set(); } });
 			WaitFor(() => Game != null, 30);
+			kept.Add(Game);
 		}
 
 		[System.Runtime.InteropServices.DllImport("libSDL2-2.0.so.0")]
@@ -101,6 +105,8 @@ namespace rensaRia.Tests
 			var hidden = new ManualResetEventSlim();
 			uiQueue.Add(() => { if (game != null) SDL_HideWindow(game.Window.Handle); hidden.Set(); });
 			hidden.Wait(TimeSpan.FromSeconds(20));
+			// -H's manager stays in Global for the process; what comes next starts without it.
+			typeof(Global).GetField("haveManagerParameters", Any).SetValue(null, false);
 			if (SpiceGlue.SpiceGlibGlue_isConnected() != 0)
 			{
 				SpiceGlue.SpiceGlibGlue_Disconnect();

@@ -24,8 +24,6 @@ namespace rensaRia.Tests
 
 		public void Dispose()
 		{
-			// Global keeps -H's manager for the process; the tests after this one start without it.
-			typeof(Global).GetField("haveManagerParameters", Any).SetValue(null, false);
 			Environment.SetEnvironmentVariable("NSOPENPANEL_CHOOSE", null);
 			Directory.Delete(folder, true);
 		}
@@ -65,7 +63,6 @@ namespace rensaRia.Tests
 			using (var manager = new StandIn("manager/manager.py", "--port", "0"))
 			using (var client = new RunningClient("-H", "127.0.0.1", "-P", manager.Port.ToString(), "-U", "bob", "-W", "bob-pw"))
 			{
-				HostTests.Kept.Add(client.Game);
 				client.WaitFor(Game.ScreenState.main);
 				RunningClient.WaitFor(() => PluggableFileUpload.isUploadFileServiceConnected, 10);
 				// Manager mode is full screen; with no window manager to place the window, it is placed here.
