@@ -126,13 +126,13 @@ public monoRensaRiaClient()
 		}
 
 		/// <summary>
-		/// Restrictions are merged into a fresh object: the global config first, then the
-		/// per-desktop set. Global.securityConfig itself is never changed by this.
+		/// Restrictions are merged into a fresh object: the command line's set first, then the
+		/// per-desktop set. Global.secParams itself is only replaced by configureRestrictions.
 		/// </summary>
 		public void configureSecurityGuestConnection(DesktopSecurityConfiguration d)
 		{
 			DesktopSecurityConfiguration s = new DesktopSecurityConfiguration();
-			s.addRestrictions(Global.securityConfig);
+			s.addRestrictions(Global.secParams);
 			s.addRestrictions(d);
 			this.viewerScreen.configureRestrictions(s);
 		}
