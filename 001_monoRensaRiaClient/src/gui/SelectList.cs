@@ -130,6 +130,8 @@ namespace monoRensaRiaClient.gui
         public override void OnCharEntered(char c) { }
 
         public override void OnKeyDown(Keys k) {
+            if (cells.Length == 0)
+                return;
             switch (k) {
                 case Keys.Up:
                     // Adding the length before the modulo keeps the index non-negative, so Up
