@@ -407,7 +407,6 @@ namespace monoRensaRiaClient
                 // These globals are filled before the nib is loaded, so objects created from it
                 // can read them.
                 Global.secParams = desktopSecurityConfiguration;
-                Global.securityConfig = desktopSecurityConfiguration;
                 // Graphic Options
                 Global.isFullscreen = isFullscreen;
                 Global.showFPS = showFPS;

@@ -13,6 +13,7 @@ namespace rensaRia.Tests
 	{
 		public static readonly string Home = Directory.CreateTempSubdirectory("rensaRia-home-").FullName;
 		public static string LogFile => Path.Combine(Home, "Library", "Logs", "rensaRiaClient.log");
+		public static string ConfigFile => Path.Combine(Home, ".config", "rensaRia Client " + Global.GetProgramShortVersion(), "config.xml");
 		public static readonly string GlueLog = Environment.GetEnvironmentVariable("SPICEGLUE_LOG");
 
 		static Client()

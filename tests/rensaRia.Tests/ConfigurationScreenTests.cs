@@ -4,14 +4,13 @@ using monoRensaRiaClient.Screens;
 using Strings = monoRensaRiaClient.Resources.Strings;
 using Game = monoRensaRiaClient.monoRensaRiaClient;
 using static rensaRia.Tests.ManagerTests;
+using static rensaRia.Tests.RunningClient;
 
 namespace rensaRia.Tests
 {
 	/// <summary>The start and the configuration screen (widget ids as ConfigurationScreen numbers them).</summary>
-	public class ConfigurationScreenTests : IDisposable
+	public class ConfigurationScreenTests
 	{
-		public void Dispose() => ForgetCommandLineManager();
-
 		[Fact]
 		public void WithNoManagerConfiguredTheScreenSavesOneAndTheNextStartUsesIt()
 		{
@@ -28,7 +27,7 @@ namespace rensaRia.Tests
 					client.Click(540, 520); // save
 					client.WaitFor(Game.ScreenState.userAuthentication);
 				}
-				string saved = File.ReadAllText(ConfigFile);
+				string saved = File.ReadAllText(Client.ConfigFile);
 				Assert.Contains("<Server name=\"localhost\" port=\"" + manager.Port + "\" isWebSocket=\"y\" />", saved);
 				using (var client = Start(false))
 				{
@@ -61,7 +60,7 @@ namespace rensaRia.Tests
 				((TextEdit)w[9]).SetText("-1");
 				save.ClickHandler(save);
 				Assert.Equal(string.Format(Strings.err_Proxy_name, "") + string.Format(Strings.err_Proxy_port, "-1"), Message(screen));
-				Assert.False(File.Exists(ConfigFile));
+				Assert.False(File.Exists(Client.ConfigFile));
 
 				client.Click(250, 520); // discard
 				client.WaitFor(Game.ScreenState.connectingManager);
@@ -84,7 +83,7 @@ namespace rensaRia.Tests
 				Assert.False(Widgets(screen)[15].isEnabled);
 				client.Click(540, 520);
 				Assert.Equal(Game.ScreenState.configuration, client.State);
-				Assert.False(File.Exists(ConfigFile));
+				Assert.False(File.Exists(Client.ConfigFile));
 			}
 		}
 	}

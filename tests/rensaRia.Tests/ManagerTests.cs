@@ -12,35 +12,18 @@ using Game = monoRensaRiaClient.monoRensaRiaClient;
 
 namespace rensaRia.Tests
 {
+	using static RunningClient;
+
 	/// <summary>The manager's jobs (terminal mode, login, desktop selection) against stubs/manager.</summary>
-	public class ManagerTests : IDisposable
+	public class ManagerTests
 	{
 		const BindingFlags Any = BindingFlags.Static | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
-		internal static string ConfigFile => Path.Combine(Client.Home, ".config", "rensaRia Client " + Global.GetProgramShortVersion(), "config.xml");
-
-		// An ended game's SDL platform, once finalized, calls SDL_Quit under the running one (a crash): they are kept.
-		static readonly List<Game> ended = new List<Game>();
-
-		/// <summary>A -H stays in Global after its client: the next test must not see it.</summary>
-		internal static void ForgetCommandLineManager() => typeof(Global).GetField("haveManagerParameters", Any).SetValue(null, false);
-		public void Dispose() => ForgetCommandLineManager();
-
 		internal static RunningClient Start(bool freshConfig, params string[] args)
 		{
-			ForgetCommandLineManager();
-			if (freshConfig && File.Exists(ConfigFile))
-				File.Delete(ConfigFile);
-			var client = new RunningClient(args);
-			ended.Add(client.Game);
-			return client;
-		}
-
-		internal static T Field<T>(object o, string name)
-		{
-			for (Type t = o.GetType(); ; t = t.BaseType)
-				if (t.GetField(name, Any) is FieldInfo f)
-					return (T)f.GetValue(o);
+			if (freshConfig && File.Exists(Client.ConfigFile))
+				File.Delete(Client.ConfigFile);
+			return new RunningClient(args);
 		}
 
 		internal static string Message(FormScreen s) => Field<string>(s, "errorMessage") ?? Field<string>(s, "statusMessage");
@@ -103,7 +86,7 @@ namespace rensaRia.Tests
 				client.WaitFor(Game.ScreenState.desktopSelection);
 				Assert.False(Field<bool>(client.Screen<ViewerScreen>("viewerScreen"), "isFullScreen"));
 			}
-			Assert.Contains("fullScreen=\"n\"", File.ReadAllText(ConfigFile));
+			Assert.Contains("fullScreen=\"n\"", File.ReadAllText(Client.ConfigFile));
 		}
 
 		[Fact]

@@ -49,6 +49,14 @@ namespace rensaRia.Tests
 		public Game.ScreenState State => (Game.ScreenState)typeof(Game).GetField("currentScreen", Any).GetValue(Game);
 		public T Screen<T>(string field) => (T)typeof(Game).GetField(field, Any).GetValue(Game);
 
+		/// <summary>A field of the program's own objects, private ones and those of base classes too.</summary>
+		public static T Field<T>(object o, string name)
+		{
+			for (Type t = o.GetType(); ; t = t.BaseType)
+				if (t.GetField(name, Any) is FieldInfo f)
+					return (T)f.GetValue(o);
+		}
+
 		public static void WaitFor(Func<bool> condition, int seconds)
 		{
 			var clock = Stopwatch.StartNew();

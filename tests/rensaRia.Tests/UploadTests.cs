@@ -6,6 +6,8 @@ using Game = monoRensaRiaClient.monoRensaRiaClient;
 
 namespace rensaRia.Tests
 {
+	using static RunningClient;
+
 	/// <summary>The upload plug-in with the portal stand-in on port 443 (portal.example, see stubs/env.sh).</summary>
 	public class UploadTests : IDisposable
 	{
@@ -27,8 +29,6 @@ namespace rensaRia.Tests
 			Environment.SetEnvironmentVariable("NSOPENPANEL_CHOOSE", null);
 			Directory.Delete(folder, true);
 		}
-
-		static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, Any).GetValue(o);
 
 		/// <summary>
 		/// The viewer's menu opened with its key, Shift+F9, held until a frame has seen it (frames

@@ -9,20 +9,11 @@ using Game = monoRensaRiaClient.monoRensaRiaClient;
 
 namespace rensaRia.Tests
 {
+	using static RunningClient;
+
 	public class ViewerTests
 	{
 		static readonly string[] Direct = { "-h", "127.0.0.1", "-p", "5900" };
-		static string ConfigFile => Path.Combine(Client.Home, ".config", "rensaRia Client " + Global.GetProgramShortVersion(), "config.xml");
-
-		static T Field<T>(object o, string name)
-		{
-			for (Type t = o.GetType(); t != null; t = t.BaseType) {
-				FieldInfo f = t.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-				if (f != null)
-					return (T)f.GetValue(o);
-			}
-			throw new MissingFieldException(o.GetType().Name, name);
-		}
 
 		/// <summary>
 		/// The program polls mouse buttons and keys once a frame, and frames can be slow here: the
@@ -75,8 +66,8 @@ namespace rensaRia.Tests
 		public void MenuEntriesWorkAndASharedPrinterIsKept()
 		{
 			// No configuration yet, and this machine's printers (the glue's, shared by earlier clients) not shared.
-			if (File.Exists(ConfigFile))
-				File.Delete(ConfigFile);
+			if (File.Exists(Client.ConfigFile))
+				File.Delete(Client.ConfigFile);
 			using (var client = new RunningClient(Direct))
 			{
 				client.WaitFor(Game.ScreenState.main);
@@ -191,7 +182,7 @@ namespace rensaRia.Tests
 				Assert.False(client.Game.graphics.IsFullScreen);
 				Assert.True(client.Ended(20));
 				Assert.True(clock.Elapsed.TotalSeconds >= 9, "closed before the countdown ended");
-				Assert.True(File.GetLastWriteTimeUtc(ConfigFile) >= before);
+				Assert.True(File.GetLastWriteTimeUtc(Client.ConfigFile) >= before);
 			}
 		}
 
