@@ -45,19 +45,17 @@ request and answer on stderr.
 import argparse
 import json
 import os
-import socket
 import ssl
-import subprocess
 import sys
 import threading
 import time
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from http.server import BaseHTTPRequestHandler
+
+sys.path.insert(0, os.path.dirname(os.path.dirname(os.path.abspath(__file__))))
+from standin import DataError, add_arguments, load_data, log, serve  # noqa: E402
 
 HERE = os.path.dirname(os.path.abspath(__file__))
-STUBS = os.path.dirname(HERE)
 DEFAULT_DATA = os.path.join(HERE, "manager-data.json")
-DEFAULT_CERT = os.path.join(STUBS, "certs", "server.pem")
-DEFAULT_KEY = os.path.join(STUBS, "certs", "server.key")
 
 AUTH_MODES = ("none", "active_directory", "deny")
 # The flags DesktopDataResponse reads; each defaults to true when the data does not say.
@@ -72,40 +70,6 @@ ENABLE_FLAGS = (
     "enable_video_streaming",
 )
 UINT_MAX = 2**32 - 1
-
-
-def log(fmt, *args):
-    stamp = time.strftime("%H:%M:%S")
-    sys.stderr.write("[manager %s] %s\n" % (stamp, fmt % args if args else fmt))
-    sys.stderr.flush()
-
-
-class DataError(Exception):
-    pass
-
-
-class Data:
-    """The data file, re-read when its modification time or size changes."""
-
-    def __init__(self, path):
-        self.path = path
-        self.lock = threading.Lock()
-        self.stamp = None
-        self.content = None
-        self.get()  # fail early on a broken file
-
-    def get(self):
-        with self.lock:
-            st = os.stat(self.path)
-            stamp = (st.st_mtime_ns, st.st_size)
-            if stamp != self.stamp:
-                with open(self.path, "r", encoding="utf-8") as f:
-                    content = json.load(f)
-                validate(content)
-                if self.stamp is not None:
-                    log("data file %s changed, re-read", self.path)
-                self.content, self.stamp = content, stamp
-            return self.content
 
 
 def validate(d):
@@ -380,56 +344,14 @@ class Handler(BaseHTTPRequestHandler):
         self.send_json(404, {"status": "Error", "message": "Use POST /vdi/authmode or POST /vdi/desktop"})
 
 
-class Server(ThreadingHTTPServer):
-    daemon_threads = True
-    allow_reuse_address = True
-
-    def handle_error(self, request, client_address):
-        e = sys.exc_info()[1]
-        log("connection from %s ended: %s: %s", client_address[0], type(e).__name__, e)
-
-
-def ensure_certs(cert, key):
-    if os.path.exists(cert) and os.path.exists(key):
-        return
-    if cert == DEFAULT_CERT and key == DEFAULT_KEY:
-        log("no certificate yet, running certs.sh")
-        subprocess.run(["sh", os.path.join(STUBS, "certs.sh")], check=True)
-    if not (os.path.exists(cert) and os.path.exists(key)):
-        sys.exit("manager: certificate %s / key %s not found (run stubs/certs.sh)" % (cert, key))
-
-
 def main():
     ap = argparse.ArgumentParser(description="Stand-in VDI manager (test double, not the real server)")
-    ap.add_argument("--host", default="127.0.0.1")
-    ap.add_argument("--port", type=int, default=8443, help="0 picks a free port")
-    ap.add_argument("--data", default=DEFAULT_DATA)
-    ap.add_argument("--cert", default=DEFAULT_CERT)
-    ap.add_argument("--key", default=DEFAULT_KEY)
+    add_arguments(ap, 8443, DEFAULT_DATA)
     ap.add_argument("--auth-mode", choices=AUTH_MODES, help="overrides the data file's auth modes")
     args = ap.parse_args()
-
-    try:
-        data = Data(args.data)
-    except (OSError, ValueError, DataError) as e:
-        sys.exit("manager: cannot use data file %s: %s" % (args.data, e))
-    ensure_certs(args.cert, args.key)
-    ctx = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-    ctx.load_cert_chain(args.cert, args.key)
-
-    httpd = Server((args.host, args.port), Handler)
-    httpd.socket = ctx.wrap_socket(httpd.socket, server_side=True, do_handshake_on_connect=False)
-    httpd.manager = Manager(data, args.auth_mode)
-    port = httpd.server_address[1]
-    log("data %s, auth mode %s, cert %s", args.data,
-        args.auth_mode or "from data", args.cert)
-    print("listening on %d" % port, flush=True)
-    try:
-        httpd.serve_forever()
-    except KeyboardInterrupt:
-        pass
-    finally:
-        httpd.server_close()
+    data = load_data(args.data, validate)
+    log("data %s, auth mode %s, cert %s", args.data, args.auth_mode or "from data", args.cert)
+    serve(args, Handler, manager=Manager(data, args.auth_mode))
 
 
 if __name__ == "__main__":

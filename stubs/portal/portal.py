@@ -32,70 +32,38 @@ import argparse
 import email.message
 import email.utils
 import html
-import json
 import os
 import secrets
 import ssl
-import subprocess
 import sys
 import threading
 import time
 import urllib.parse
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from http.server import BaseHTTPRequestHandler
+
+sys.path.insert(0, os.path.dirname(os.path.dirname(os.path.abspath(__file__))))
+from standin import DataError, add_arguments, load_data, log, serve  # noqa: E402
 
 HERE = os.path.dirname(os.path.abspath(__file__))
-STUBS = os.path.dirname(HERE)
 DEFAULT_DATA = os.path.join(HERE, "portal-data.json")
 DEFAULT_UPLOADS = os.path.join(HERE, "uploads")
-DEFAULT_CERT = os.path.join(STUBS, "certs", "server.pem")
-DEFAULT_KEY = os.path.join(STUBS, "certs", "server.key")
 
 BASE = "/svdportal/upload/"
 COOKIE = "SVDPORTAL_SESSION"
 
 
-def log(fmt, *args):
-    stamp = time.strftime("%H:%M:%S")
-    sys.stderr.write("[portal %s] %s\n" % (stamp, fmt % args if args else fmt))
-    sys.stderr.flush()
-
-
-class DataError(Exception):
-    pass
-
-
-class Data:
-    """The data file, re-read when its modification time or size changes."""
-
-    def __init__(self, path):
-        self.path = path
-        self.lock = threading.Lock()
-        self.stamp = None
-        self.content = None
-        self.get()
-
-    def get(self):
-        with self.lock:
-            st = os.stat(self.path)
-            stamp = (st.st_mtime_ns, st.st_size)
-            if stamp != self.stamp:
-                with open(self.path, "r", encoding="utf-8") as f:
-                    content = json.load(f)
-                users = content.get("users") if isinstance(content, dict) else None
-                if not isinstance(users, dict):
-                    raise DataError("users must be an object name -> {password, otps}")
-                for name, u in users.items():
-                    if not isinstance(u, dict):
-                        raise DataError("user %r must be an object" % name)
-                    if "password" in u and not isinstance(u["password"], str):
-                        raise DataError("user %r: password must be a string" % name)
-                    otps = u.get("otps", [])
-                    if not isinstance(otps, list) or not all(isinstance(o, str) for o in otps):
-                        raise DataError("user %r: otps must be a list of strings" % name)
-                if self.stamp is not None:
-                    log("data file %s changed, re-read", self.path)
-                self.content, self.stamp = content, stamp
-            return self.content
+def validate(content):
+    users = content.get("users") if isinstance(content, dict) else None
+    if not isinstance(users, dict):
+        raise DataError("users must be an object name -> {password, otps}")
+    for name, u in users.items():
+        if not isinstance(u, dict):
+            raise DataError("user %r must be an object" % name)
+        if "password" in u and not isinstance(u["password"], str):
+            raise DataError("user %r: password must be a string" % name)
+        otps = u.get("otps", [])
+        if not isinstance(otps, list) or not all(isinstance(o, str) for o in otps):
+            raise DataError("user %r: otps must be a list of strings" % name)
 
 
 class Portal:
@@ -408,56 +376,15 @@ class Handler(BaseHTTPRequestHandler):
         self.not_found()
 
 
-class Server(ThreadingHTTPServer):
-    daemon_threads = True
-    allow_reuse_address = True
-
-    def handle_error(self, request, client_address):
-        e = sys.exc_info()[1]
-        log("connection from %s ended: %s: %s", client_address[0], type(e).__name__, e)
-
-
-def ensure_certs(cert, key):
-    if os.path.exists(cert) and os.path.exists(key):
-        return
-    if cert == DEFAULT_CERT and key == DEFAULT_KEY:
-        log("no certificate yet, running certs.sh")
-        subprocess.run(["sh", os.path.join(STUBS, "certs.sh")], check=True)
-    if not (os.path.exists(cert) and os.path.exists(key)):
-        sys.exit("portal: certificate %s / key %s not found (run stubs/certs.sh)" % (cert, key))
-
-
 def main():
     ap = argparse.ArgumentParser(description="Stand-in upload portal (test double, not the real server)")
-    ap.add_argument("--host", default="127.0.0.1")
-    ap.add_argument("--port", type=int, default=443, help="0 picks a free port")
-    ap.add_argument("--data", default=DEFAULT_DATA)
+    add_arguments(ap, 443, DEFAULT_DATA)
     ap.add_argument("--uploads", default=DEFAULT_UPLOADS)
-    ap.add_argument("--cert", default=DEFAULT_CERT)
-    ap.add_argument("--key", default=DEFAULT_KEY)
     ap.add_argument("--max-bytes", type=int, default=100 * 1024 * 1024)
     args = ap.parse_args()
-
-    try:
-        data = Data(args.data)
-    except (OSError, ValueError, DataError) as e:
-        sys.exit("portal: cannot use data file %s: %s" % (args.data, e))
-    ensure_certs(args.cert, args.key)
-    ctx = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-    ctx.load_cert_chain(args.cert, args.key)
-
-    httpd = Server((args.host, args.port), Handler)
-    httpd.socket = ctx.wrap_socket(httpd.socket, server_side=True, do_handshake_on_connect=False)
-    httpd.portal = Portal(data, os.path.abspath(args.uploads), args.max_bytes)
-    port = httpd.server_address[1]
-    log("data %s, uploads into %s, cert %s", args.data, httpd.portal.uploads, args.cert)
-    print("listening on %d" % port, flush=True)
-    try:
-        httpd.serve_forever()
-    except KeyboardInterrupt:
-        pass
-    finally:
-        httpd.server_close()
+    portal = Portal(load_data(args.data, validate), os.path.abspath(args.uploads), args.max_bytes)
+    log("data %s, uploads into %s, cert %s", args.data, portal.uploads, args.cert)
+    serve(args, Handler, portal=portal)
 
 
 if __name__ == "__main__":
