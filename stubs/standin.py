@@ -8,7 +8,7 @@ import subprocess
 import sys
 import threading
 import time
-from http.server import ThreadingHTTPServer
+from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 STUBS = os.path.dirname(os.path.abspath(__file__))
 DEFAULT_CERT = os.path.join(STUBS, "certs", "server.pem")
@@ -50,6 +50,21 @@ class Data:
                     log("data file %s changed, re-read", self.path)
                 self.content, self.stamp = content, stamp
             return self.content
+
+
+class StandInHandler(BaseHTTPRequestHandler):
+    """TLS handshake on the handler's thread; protocol errors go to the log too."""
+    protocol_version = "HTTP/1.1"
+    server_version = NAME + "-standin/1"
+    timeout = 60
+
+    def setup(self):
+        super().setup()
+        if isinstance(self.request, ssl.SSLSocket):
+            self.request.do_handshake()
+
+    def log_message(self, fmt, *args):
+        log("%s %s", self.client_address[0], fmt % args)
 
 
 class Server(ThreadingHTTPServer):

@@ -45,14 +45,12 @@ request and answer on stderr.
 import argparse
 import json
 import os
-import ssl
 import sys
 import threading
 import time
-from http.server import BaseHTTPRequestHandler
 
 sys.path.insert(0, os.path.dirname(os.path.dirname(os.path.abspath(__file__))))
-from standin import DataError, add_arguments, load_data, log, serve  # noqa: E402
+from standin import DataError, StandInHandler, add_arguments, load_data, log, serve  # noqa: E402
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 DEFAULT_DATA = os.path.join(HERE, "manager-data.json")
@@ -265,18 +263,7 @@ def masked(req):
     return req
 
 
-class Handler(BaseHTTPRequestHandler):
-    protocol_version = "HTTP/1.1"
-    server_version = "manager-standin/1"
-    timeout = 60
-
-    def setup(self):
-        super().setup()
-        if isinstance(self.request, ssl.SSLSocket):
-            self.request.do_handshake()
-
-    def log_message(self, fmt, *args):  # protocol errors go to stderr too
-        log("%s %s", self.client_address[0], fmt % args)
+class Handler(StandInHandler):
 
     def log_request(self, code="-", size="-"):  # each request is logged with its body instead
         pass

@@ -34,15 +34,13 @@ import email.utils
 import html
 import os
 import secrets
-import ssl
 import sys
 import threading
 import time
 import urllib.parse
-from http.server import BaseHTTPRequestHandler
 
 sys.path.insert(0, os.path.dirname(os.path.dirname(os.path.abspath(__file__))))
-from standin import DataError, add_arguments, load_data, log, serve  # noqa: E402
+from standin import DataError, StandInHandler, add_arguments, load_data, log, serve  # noqa: E402
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 DEFAULT_DATA = os.path.join(HERE, "portal-data.json")
@@ -162,18 +160,7 @@ def page(title, body_html):
             "<h1>%s</h1>\n%s\n</body></html>\n" % (html.escape(title), html.escape(title), body_html))
 
 
-class Handler(BaseHTTPRequestHandler):
-    protocol_version = "HTTP/1.1"
-    server_version = "portal-standin/1"
-    timeout = 60
-
-    def setup(self):
-        super().setup()
-        if isinstance(self.request, ssl.SSLSocket):
-            self.request.do_handshake()
-
-    def log_message(self, fmt, *args):
-        log("%s %s", self.client_address[0], fmt % args)
+class Handler(StandInHandler):
 
     def log_request(self, code="-", size="-"):  # answers are logged by send()
         pass
