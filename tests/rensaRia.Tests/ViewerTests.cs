@@ -59,6 +59,29 @@ namespace rensaRia.Tests
 				Click(300, 200, () => client.GlueLog.Contains("button 1 down at 300,200"));
 				client.WaitForGlue("button 1 up at 300,200");
 				Assert.True(viewer.ClientModeCursor);
+				// The user's sizes reach the guest, a return to the first one too.
+				RunningClient.XDoTool("windowsize", "%1", "900", "700");
+				client.WaitForGlue("geometry x=0 y=0 w=900 h=700");
+				RunningClient.XDoTool("windowsize", "%1", "1024", "768");
+				client.WaitForGlue("geometry x=0 y=0 w=1024 h=768");
+			}
+		}
+
+		[Fact]
+		public void AConnectionEndedBeforeASessionShowsTheErrorAndRetryTriesAgain()
+		{
+			using (var client = new RunningClient("-h", "127.0.0.1", "-p", "0"))
+			{
+				client.WaitFor(Game.ScreenState.connectingGuest);
+				var screen = client.Screen<ConnectingGuestScreen>("connectingGuestScreen");
+				var retry = (Button)Field<WidgetsLayer>(screen, "widgetsLayer").getWidgets()[0];
+				Func<bool> failed = () => retry.isEnabled && !Field<bool>(screen, "drawAnimation")
+					&& Field<string>(screen, "errorMessage") == monoRensaRiaClient.Resources.Strings.err_Connection_closed;
+				RunningClient.WaitFor(failed, 10);
+				Click(retry);
+				RunningClient.WaitFor(() => client.GlueLog.Split("connect failed").Length == 3, 10);
+				RunningClient.WaitFor(failed, 10);
+				Assert.Equal(Game.ScreenState.connectingGuest, client.State);
 			}
 		}
 

@@ -79,6 +79,12 @@ namespace monoRensaRiaClient.Screens
 			    // si estamos conectados, saltar a la pantalla de conexión exitosa:
 			    game.goToScreenState(monoRensaRiaClient.ScreenState.main);
 			}
+			else if (Global.connectionEnded && drawAnimation)
+			{
+			    // The connection thread returned without a session: Retry may start another.
+			    setErrorMessage(Resources.Strings.err_Connection_closed);
+			    setNotConnectingInterface();
+			}
 			base.Update(gameTime);
 		}
 		
@@ -154,6 +160,7 @@ namespace monoRensaRiaClient.Screens
 		    };
 		
 		    setConnectingInterface();
+		    Global.connectionEnded = false;
 		    
 		    spiceConnectionThread = new Thread(threadStart);
 		    // A background thread does not keep the process alive when the game exits.

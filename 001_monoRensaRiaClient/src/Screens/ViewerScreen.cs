@@ -63,8 +63,8 @@ namespace monoRensaRiaClient.Screens
 		private bool guestControlsCursor;
 
 		/* Window. windowWidth x windowHeight is the back buffer size seen by the last update;
-		 * requestedWidth x requestedHeight the size this screen asked for last, so any other size
-		 * comes from the user resizing the window. */
+		 * requestedWidth x requestedHeight the size this screen asked for last and the window has
+		 * not taken yet, so any other size comes from the user resizing the window. */
 		private int windowWidth;
 		private int windowHeight;
 		private int requestedWidth;
@@ -403,6 +403,7 @@ namespace monoRensaRiaClient.Screens
 				userResized = true;
 				SpiceGlue.SpiceGlibRecalcGeometry(0, 0, w, h);
 			}
+			requestedWidth = requestedHeight = 0;
 		}
 
 		/// <summary>
