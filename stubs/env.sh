@@ -5,7 +5,7 @@
 # - the local CA and the stand-in servers' certificate (stubs/certs.sh), trusted through SSL_CERT_FILE;
 # - portal.example pointed at this machine in /etc/hosts (needs root);
 # - printers and USB devices of this machine for the glue stand-in, and its log file;
-# - an X display: Xvfb on :99 when DISPLAY is not set; no sound card (ALSOFT_DRIVERS=null).
+# - an X display: Xvfb on :99 when DISPLAY is not set or does not answer; no sound card (ALSOFT_DRIVERS=null).
 set -eu
 here=$(cd "$(dirname "$0")" && pwd)
 sh "$here/certs.sh" >/dev/null 2>&1
@@ -18,11 +18,15 @@ export ALSOFT_DRIVERS=null
 export SPICEGLUE_PRINTERS="${SPICEGLUE_PRINTERS-Office Laser;Lab Inkjet}"
 export SPICEGLUE_USB="${SPICEGLUE_USB-Flash Drive=0781:5567;Webcam=046d:0825}"
 export SPICEGLUE_LOG="${SPICEGLUE_LOG:-${TMPDIR:-/tmp}/spiceglue.log}"
-if [ -z "${DISPLAY:-}" ]; then
+# SDL is held to X: without a display it would run offscreen, out of reach of real input.
+export SDL_VIDEODRIVER=x11
+if ! xdpyinfo >/dev/null 2>&1; then
     export DISPLAY=:99
-    if ! xdpyinfo -display :99 >/dev/null 2>&1 && [ ! -e /tmp/.X11-unix/X99 ]; then
+    if ! xdpyinfo >/dev/null 2>&1; then
+        # Nothing answers on :99: a lock or socket left there by a killed server is stale.
+        rm -f /tmp/.X99-lock /tmp/.X11-unix/X99
         Xvfb :99 -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 &
-        sleep 2
+        for i in $(seq 50); do xdpyinfo >/dev/null 2>&1 && break; sleep 0.2; done
     fi
 fi
 exec "$@"
