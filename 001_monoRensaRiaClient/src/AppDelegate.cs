@@ -223,6 +223,7 @@ namespace monoRensaRiaClient
 			int ret = SpiceGlue.SpiceGlibGlue_ClipboardGetData();
 			if (ret == 1)
 			{
+				StopClipboardPooling();
 				clipboardTimer = NSTimer.CreateRepeatingScheduledTimer(
 						TimeSpan.FromMilliseconds(50),
 						(NSTimer obj) => {

@@ -198,9 +198,8 @@ namespace monoRensaRiaClient
                 {
                     // The macOS launcher can add a process serial number argument such as
                     // -psn_0_12345 when the app is opened from the Finder, and Mono.Options would
-                    // report it as unknown. Any argument containing the text anywhere is dropped,
-                    // not only a leading one.
-                    if (arg.IndexOf("psn_") == -1)
+                    // report it as unknown. Only an argument that starts with it is dropped.
+                    if (!arg.StartsWith("-psn_"))
                     {
                         argsWOPSN.Add(arg);
                     }

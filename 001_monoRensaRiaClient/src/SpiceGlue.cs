@@ -281,9 +281,7 @@ namespace monoRensaRiaClient
 
         public unsafe static void runProgram(string path)
         {
-            // Encodes as ASCII, not UTF-8 like the other strings, so characters outside ASCII
-            // become '?' in the path passed to native code.
-            fixed (byte* pathPtr = System.Text.Encoding.ASCII.GetBytes(path + "\0"))
+            fixed (byte* pathPtr = System.Text.Encoding.UTF8.GetBytes(path + "\0"))
             {
                 SpiceGlibGlue_RunProgram(pathPtr);
             }

@@ -278,7 +278,7 @@ namespace monoRensaRiaClient
 			DesktopDataResponse ret;
 			do {
 				string jsonResponse = Post("https://" + host + ":" +  port + "/vdi/desktop", jsonRequest);
-				log.DebugFormat("FlexManager.getDesktopData() response:  {0}", jsonResponse); 
+				log.DebugFormat("FlexManager.getDesktopData() response:  {0}", "*Message content is hidden*");
 				ret = JsonConvert.DeserializeObject<DesktopDataResponse>(jsonResponse);
 				if (ret == null)
 				{

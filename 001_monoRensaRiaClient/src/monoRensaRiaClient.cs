@@ -456,7 +456,7 @@ public monoRensaRiaClient()
 		{
 			Program.log.Warn("rensaRiaClient Exiting");
 			Global.programExiting = true;
-			NSApplication.SharedApplication.KeyWindow.Close();
+			NSApplication.SharedApplication.KeyWindow?.Close();
 			base.OnExiting(sender, args);
 		}
     }

@@ -124,13 +124,16 @@ namespace Valvafen.UploadFiles
 
         class MainWindowWebFrameLoadDelegate : WebFrameLoadDelegate {
             public override void FinishedLoad (WebView sender, WebFrame forFrame) {
+                // Only the page itself counts: a child frame's load changes no state.
+                if (forFrame != sender.MainFrame)
+                    return;
                 // Check if there is an error when loading the page
                 NSUrl dataUrl = forFrame.DataSource.Request.Url;
                 String successURL = "svdportal/upload/upload";
                 String errorUrl = "svdportal/upload/error";
                 String logoutUrl = "svdportal/upload/logout";
 
-                // Every load outcome lands here, including the hidden sign-in POST. While first is
+                // Every page load outcome lands here, including the hidden sign-in POST. While first is
                 // true, a failure only sets firstError so no alert appears before the user asks to
                 // upload. Once first is false, failures alert at once.
                 if (dataUrl.AbsoluteString.Contains (errorUrl))
@@ -191,8 +194,8 @@ namespace Valvafen.UploadFiles
                 panel.CanChooseFiles = true;                    
                 panel.CanChooseDirectories = false;                     
                 var result = panel.RunModal();
-                // 1 is the OK response of the modal panel. Any other result leaves the listener
-                // without a file name.
+                // 1 is the OK response of the modal panel. Any other result cancels the page's
+                // file request.
                 if (result == 1)
                 {                       
                     // Only the first selected file is passed on.
@@ -201,6 +204,10 @@ namespace Valvafen.UploadFiles
                         var path = url.Path;                               
                         resultListener.ChooseFilename (path);
                     }
+                }
+                else
+                {
+                    resultListener.Cancel ();
                 }
             }                               
         }            

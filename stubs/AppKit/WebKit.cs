@@ -19,6 +19,7 @@ namespace WebKit
 	public interface IWebOpenPanelResultListener
 	{
 		void ChooseFilename (string filename);
+		void Cancel ();
 	}
 
 	public class WebUIDelegate : NSObject, IWebUIDelegate
@@ -221,6 +222,12 @@ namespace WebKit
 			public void ChooseFilename (string filename)
 			{
 				webView.Submit (form, filename);
+			}
+
+			/// <summary>No file: the form is not sent.</summary>
+			public void Cancel ()
+			{
+				Log ("WebView: file choice cancelled, nothing sent");
 			}
 		}
 	}

@@ -74,6 +74,26 @@ namespace rensaRia.Tests
 				var screen = client.Screen<UserAuthenticationScreen>("userAuthenticationScreen");
 				var user = (TextEdit)Widgets(screen)[0];
 				var password = (TextEdit)Widgets(screen)[1];
+				// Dead keys with one Shift or Alt: Shift+[ a, Shift+' o, Alt+; a.
+				var layer = Field<WidgetsLayer>(screen, "widgetsLayer");
+				foreach (var (modifier, key, mark, letter) in new[] { ("shift", "bracketleft", '^', "a"), ("shift", "apostrophe", '\u00a8', "o"), ("alt", "semicolon", '~', "a") })
+					ViewerTests.Hold(new[] { "keydown", modifier, "keydown", key }, () => Field<char>(layer, "activeDiacriticalMark") == mark, "keyup", key, "keyup", modifier, "type", letter);
+				RunningClient.WaitFor(() => user.GetText().EndsWith("\u00e3"), 10);
+				Assert.Equal("{\u00e2\"\u00f6;\u00e3", user.GetText());
+
+				// Enter pressed twice while the request is still pending sends it once.
+				var silent = new TcpListener(IPAddress.Loopback, 0);
+				silent.Start();
+				Global.setManagerParameters("127.0.0.1", (uint)((IPEndPoint)silent.LocalEndpoint).Port, false);
+				RunningClient.XDoTool("windowfocus", "--sync", "%1", "keydown", "Return", "sleep", "0.1", "keyup", "Return", "sleep", "0.3",
+					"keydown", "Return", "sleep", "0.1", "keyup", "Return", "sleep", "0.5");
+				RunningClient.WaitFor(() => silent.Pending(), 10);
+				using (silent.AcceptTcpClient())
+					Assert.False(silent.Pending());
+				silent.Stop();
+				RunningClient.WaitFor(() => Widgets(screen)[2].isEnabled, 20);
+				Global.setManagerParameters("127.0.0.1", (uint)manager.Port, false);
+
 				user.SetText("alice");
 				password.SetText("wrong");
 				client.Click(400, 410);
@@ -132,7 +152,7 @@ namespace rensaRia.Tests
 					RunningClient.WaitFor(() => Message(screen)?.Contains("\"carol\"") == true, 10);
 					List(client).OnKeyDown(Keys.Down);
 				}
-				using (var client = Start(true, ManagerArgs(manager, "-U", "alice", "-W", "alice-pw")))
+				using (var client = Start(true, ManagerArgs(manager, "-U", "alice", "-W", "alice-pw", "-v", "3")))
 				{
 					client.WaitFor(Game.ScreenState.desktopSelection);
 					var screen = client.Screen<DesktopSelectionScreen>("desktopSelectionScreen");
@@ -144,6 +164,8 @@ namespace rensaRia.Tests
 					ChooseDesktop(client, "Accounting (no printing)", false);
 					client.Click(670, 520);
 					client.WaitFor(Game.ScreenState.main);
+					using (var log = new FileStream(Client.LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+						Assert.DoesNotContain("acct-spice", new StreamReader(log).ReadToEnd());
 					var viewer = client.Screen<ViewerScreen>("viewerScreen");
 					Assert.False(Field<ViewerScreenUILayer>(viewer, "uiLayer").showFMPInterface);
 

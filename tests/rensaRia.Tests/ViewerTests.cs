@@ -19,7 +19,7 @@ namespace rensaRia.Tests
 		/// The program polls mouse buttons and keys once a frame, and frames can be slow here: the
 		/// input is held until the program has seen it.
 		/// </summary>
-		static void Hold(string[] down, Func<bool> seen, params string[] up)
+		internal static void Hold(string[] down, Func<bool> seen, params string[] up)
 		{
 			RunningClient.XDoTool(new[] { "windowfocus", "--sync", "%1" }.Concat(down).ToArray());
 			RunningClient.WaitFor(seen, 10);
@@ -202,6 +202,8 @@ namespace rensaRia.Tests
 				var clock = System.Diagnostics.Stopwatch.StartNew();
 				var exit = client.Screen<ExitScreen>("exitScreen");
 				RunningClient.WaitFor(() => Field<string>(exit, "errorMessage")?.Contains("segundos") == true, 5);
+				// A dead key, then a letter it does not combine with, on a screen with no field.
+				Hold(new[] { "keydown", "apostrophe" }, () => Field<char>(Field<WidgetsLayer>(exit, "widgetsLayer"), "activeDiacriticalMark") == '´', "keyup", "apostrophe", "type", "x");
 				Assert.False(client.Game.graphics.IsFullScreen);
 				Assert.True(client.Ended(20));
 				Assert.True(clock.Elapsed.TotalSeconds >= 9, "closed before the countdown ended");

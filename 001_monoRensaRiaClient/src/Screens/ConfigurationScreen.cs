@@ -223,7 +223,7 @@ namespace monoRensaRiaClient.Screens
             TextEdit hostWdgt = (TextEdit)(widgetsLayer.getWidgets()[HostTxtId]);
             TextEdit portWdgt = (TextEdit)(widgetsLayer.getWidgets()[PortTxtId]);
             uint port;
-            bool newPortIsValid = uint.TryParse(portWdgt.GetText(), out port);
+            bool newPortIsValid = uint.TryParse(portWdgt.GetText(), out port) && port > 0 && port <= 65535;
             string host = hostWdgt.GetText().Trim();
             bool newHostIsValid = true;
             if (host == "")
@@ -250,8 +250,8 @@ namespace monoRensaRiaClient.Screens
             if (isWebProxyChecked)
             {
                 // On a failed parse TryParse sets proxyPort to 0, but it is only saved when the
-                // parse succeeds.
-                newProxyPortIsValid = uint.TryParse(proxyPortWdgt.GetText(), out proxyPort);
+                // port is valid.
+                newProxyPortIsValid = uint.TryParse(proxyPortWdgt.GetText(), out proxyPort) && proxyPort > 0 && proxyPort <= 65535;
                 proxyHost = proxyHostWdgt.GetText().Trim();
                 if (proxyHost == "")
                 {
@@ -314,9 +314,7 @@ namespace monoRensaRiaClient.Screens
                 {
                     if (!newProxyHostIsValid)
                     {
-                        // This replaces the earlier host and port messages rather than adding to
-                        // them.
-                        result = string.Format(Strings.err_Proxy_name, proxyHost);
+                        result += string.Format(Strings.err_Proxy_name, proxyHost);
                     }
                     if (!newProxyPortIsValid)
                     {

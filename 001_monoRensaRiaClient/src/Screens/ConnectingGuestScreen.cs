@@ -145,9 +145,6 @@ namespace monoRensaRiaClient.Screens
         		catch (Exception e)
         		{
 					Program.log.ErrorFormat("An exception ocurred inside spice connection thread: {0}", e);
-					// Rethrowing on a background thread ends the process, so the connectionEnded
-					// flag below is set only when the main loop returns normally.
-					throw;
         		}
         		finally
         		{

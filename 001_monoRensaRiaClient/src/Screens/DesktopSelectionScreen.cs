@@ -47,6 +47,14 @@ namespace monoRensaRiaClient.Screens
 		}
 		
 		private void RequestDesktopData() {
+				// The connect button stays disabled while a request is pending (and when there is
+				// no desktop): activating a list entry starts no second one.
+				if (!((Button)widgetsLayer.getWidgets()[1]).isEnabled)
+					return;
+				// Read here, on the UI thread, so the id and the name used for the window title
+				// are those of the one desktop that was selected.
+				string desktopId = this.getSelectedDesktopId();
+				selectedDesktopDescription = this.getSelectedDesktopName();
 				ThreadStart threadStart = delegate
 				{
 					try
@@ -57,11 +65,7 @@ namespace monoRensaRiaClient.Screens
 						rq.hwaddress          = Global.GetPhysicalID();
 						rq.username           = game.UserName;
 						rq.password           = game.UserPassword;
-						// Runs on the worker thread and reads the list's current selection there,
-						// so the name used for the window title matches the desktop that was
-						// requested.
-						rq.desktop            = this.getSelectedDesktopId();
-						selectedDesktopDescription = this.getSelectedDesktopName();
+						rq.desktop            = desktopId;
 						DesktopDataResponse response = flexManager.getDesktopData(rq,this);
 						desktopDataResponse = response;
 					}catch(Exception e) {

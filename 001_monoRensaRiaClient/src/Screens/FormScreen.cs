@@ -135,14 +135,14 @@ namespace monoRensaRiaClient.Screens {
 			// Print messages
 			if (!string.IsNullOrEmpty (errorMessage)) {
 				pSpriteBatch.Draw (this.Messagebackground, MessageBackgroundPos, Color.White);
-				Vector2 errorSize = monoRensaRiaClient.FontBottomLine.MeasureString (errorMessage);
+				Vector2 errorSize = monoRensaRiaClient.FontNotification.MeasureString (errorMessage);
 				Vector2 errorPos = MessageBackgroundPos +
 				                      new Vector2 (24, (Messagebackground.Height - errorSize.Y) / 2);
 				pSpriteBatch.DrawString (monoRensaRiaClient.FontNotification, errorMessage, 
 					errorPos, this.fontErrorColor);
 			} else if (!string.IsNullOrEmpty (statusMessage)) {
 				pSpriteBatch.Draw (this.Messagebackground, MessageBackgroundPos, Color.White);
-				Vector2 statusSize = monoRensaRiaClient.FontBottomLine.MeasureString (statusMessage);
+				Vector2 statusSize = monoRensaRiaClient.FontNotification.MeasureString (statusMessage);
 				Vector2 statusPos = MessageBackgroundPos +
 				                      new Vector2 (24, (Messagebackground.Height - statusSize.Y) / 2);
 				pSpriteBatch.DrawString (monoRensaRiaClient.FontNotification, statusMessage, statusPos, this.fontNotificationColor);

@@ -100,6 +100,13 @@ namespace monoRensaRiaClient.Screens {
 		}
 
 		private void RequestDesktopList() {
+			// The login button stays disabled while a request is pending: Enter in the text
+			// fields starts no second one.
+			if (!((Button)widgetsLayer.getWidgets () [authenticateUserButtonId]).isEnabled)
+				return;
+			// The fields are read here, on the UI thread, as they are when the request is asked for.
+			string userName = getUserName ();
+			string userPassword = getUserPassword ();
 			// Runs off the UI thread. Every outcome, including exceptions, leaves a response so
 			// Update re-enables the buttons.
 			ThreadStart threadPass = () => { 
@@ -108,9 +115,8 @@ namespace monoRensaRiaClient.Screens {
 						Global.GetProxyName (), Global.GetProxyPort (), Global.GetProxyUser (), Global.GetProxyPass (), Program.log);
 					DesktopsRequest desktopRequest = new DesktopsRequest ();
 					desktopRequest.hwaddress = Global.GetPhysicalID ();
-					// The fields are read on the worker thread after the request is started.
-					desktopRequest.username = getUserName ();
-					desktopRequest.password = getUserPassword ();
+					desktopRequest.username = userName;
+					desktopRequest.password = userPassword;
 					DesktopsResponse response = flexmanager.getDesktops (desktopRequest, this);
 					desktopsResponse = response;
 				}
@@ -123,8 +129,7 @@ namespace monoRensaRiaClient.Screens {
 					desktopsResponse = errorReponse;
 				}
 			};
-			// Disabling the buttons here stops a second request while one is pending. Enter in the
-			// text fields still calls RequestDesktopList.
+			// Disabling the buttons here stops a second request while one is pending.
 			setStatusMessage(Strings.Connecting_server);
 
 			disableButtons ();

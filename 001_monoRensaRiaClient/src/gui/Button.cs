@@ -212,10 +212,9 @@ namespace monoRensaRiaClient.gui {
             int i = text.Length / 2;
             int j = 0;
             int maxWidth = rectangle.Width - relativeTextPosition.X;
-            while (v2Size.X > maxWidth) {
+            // Cutting stops at "..." alone when even that does not fit.
+            while (v2Size.X > maxWidth && j < i && i + 2 + j <= text.Length) {
                 j++;
-                // Substring throws once i - j drops below zero, so this needs text that can be
-                // made to fit.
                 string sub1 = text.Substring(0, i-j);
                 string sub2 = text.Substring(i+1+j);
 

@@ -193,6 +193,7 @@ namespace monoRensaRiaClient.gui
 			if (this.CurrentWarningNotification != null) {
                 isVisible = true;
 				if (this.CurrentWarningNotification.LastShown.CompareTo (gameTime.TotalGameTime) < 0) {
+					this.CurrentWarningNotification.texture?.Dispose();
 					this.CurrentWarningNotification = null;
 					System.Diagnostics.Debug.WriteLine ("Remove warning notification");
 				}
@@ -201,6 +202,7 @@ namespace monoRensaRiaClient.gui
 			if (this.CurrentInfoNotification != null) {
                 isVisible = true;
                 if (this.CurrentInfoNotification.LastShown.CompareTo (gameTime.TotalGameTime) < 0) {
+					this.CurrentInfoNotification.texture?.Dispose();
 					this.CurrentInfoNotification = null;
 					System.Diagnostics.Debug.WriteLine ("Remove Info notification");
 				}
@@ -262,7 +264,8 @@ namespace monoRensaRiaClient.gui
         }
 
 		/// <summary>
-		/// Creates a new background texture for each warning or info notice on every call.
+		/// Creates a new background texture for each warning or info notice on every call, and
+		/// disposes the one it replaces.
 		/// </summary>
 		private void positionNotifications ()
 		{
@@ -280,6 +283,7 @@ namespace monoRensaRiaClient.gui
                 this.CurrentWarningNotification.XText = xPos + NotificationController.paddingSize;
                 this.CurrentWarningNotification.YText = yPos + NotificationController.paddingSize;
                 this.CurrentWarningNotification.rectangle = new Rectangle(xPos, yPos, sizeX, sizeY);
+                this.CurrentWarningNotification.texture?.Dispose();
                 this.CurrentWarningNotification.texture = this.CreateRoundedRectangleTexture(this.graphics, sizeX, sizeY, 12, 15, 0,
                                                                         new List<Color> { Color.Black },
                     new List<Color> { Color.Black },
@@ -302,6 +306,7 @@ namespace monoRensaRiaClient.gui
                 this.CurrentInfoNotification.XText = xPos + NotificationController.paddingSize;
                 this.CurrentInfoNotification.YText = yPos + NotificationController.paddingSize;
                 this.CurrentInfoNotification.rectangle = new Rectangle(xPos, yPos, sizeX, sizeY);
+                this.CurrentInfoNotification.texture?.Dispose();
                 this.CurrentInfoNotification.texture = this.CreateRoundedRectangleTexture(this.graphics, sizeX, sizeY, 12, 15, 0,
                                                                         new List<Color> { Color.Black },
                                                     new List<Color> { Color.Black },

@@ -32,6 +32,7 @@ namespace monoRensaRiaClient.gui
 
         private SelectCell[] cells;
         private int selectedCellIndex;
+        private readonly RasterizerState scissorRasterizerState = new RasterizerState() { ScissorTestEnable = true };
 
         public SelectList( WidgetsLayer wl) : base(wl)  { }
 
@@ -88,9 +89,7 @@ namespace monoRensaRiaClient.gui
             // are not restored, as Draw always starts a new Deferred batch with default states.
             pSpriteBatch.End();
 
-            RasterizerState rasterizerState = new RasterizerState();
-            rasterizerState.ScissorTestEnable = true;
-            pSpriteBatch.Begin(SpriteSortMode.Immediate, BlendState.AlphaBlend, null, null, rasterizerState, null, null);
+            pSpriteBatch.Begin(SpriteSortMode.Immediate, BlendState.AlphaBlend, null, null, scissorRasterizerState, null, null);
 
             Rectangle contentRectangle = new Rectangle(
                 rectangle.X + ListPadding,
@@ -168,8 +167,8 @@ namespace monoRensaRiaClient.gui
         }
 
         /// <summary>
-        /// A second click on the same cell within 500 ms fires ActionHandler and resets that cell's
-        /// time, so a third click does not fire it again.
+        /// A second click on the same, selected cell within 500 ms fires ActionHandler and resets
+        /// that cell's time, so a third click does not fire it again.
         /// </summary>
         public void OnMouseDown(int mx, int my, GameTime gameTime) {
             Point p = new Point(mx, my);
@@ -178,9 +177,9 @@ namespace monoRensaRiaClient.gui
             for (int i = 0; i < cells.Length; i++)
                 if (cells[i].rectangle.Contains(p)) {
                     // lastClickInstant starts at zero, so within the first 500 ms of game time a
-                    // single click already counts as a double click.
+                    // single click on the selected cell already counts as a double click.
                     double millseconds = (gameTime.TotalGameTime - cells[i].lastClickInstant).TotalMilliseconds;
-                    if (  millseconds < 500 ) {
+                    if (  millseconds < 500 && i == selectedCellIndex ) {
                         if (ActionHandler != null) {
                             ActionHandler(this);
                         }

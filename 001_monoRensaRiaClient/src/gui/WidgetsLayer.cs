@@ -67,10 +67,11 @@ namespace monoRensaRiaClient.gui
                         if (btn.hit(mx, my))
                         {
                             handled = true;
-                            // Holding the button keeps the state DOWN. On the release frame, only
-                            // a button that is still DOWN becomes JUST_RELEASED and fires below.
-                            // Releasing over a button that was pressed elsewhere does nothing.
-                            if (this.MousePressed) {
+                            // Pressing on the button, and holding it, keeps the state DOWN. On the
+                            // release frame, only a button that is still DOWN becomes JUST_RELEASED
+                            // and fires below. Releasing over a button that was pressed elsewhere
+                            // does nothing.
+                            if (this.MousePressed && (!this.PrevMousePressed || btn.state == Button.State.DOWN)) {
                                 btn.state = Button.State.DOWN;
                             } else if (!this.MousePressed && this.PrevMousePressed) {
                                 if (btn.state == Button.State.DOWN) {
@@ -214,7 +215,8 @@ namespace monoRensaRiaClient.gui
                 else if (c == 'U') c = 'Ú';
                 else
                 {
-                    FocusedWidget.OnCharEntered(activeDiacriticalMark);
+                    if (FocusedWidget != null && FocusedWidget.isEnabled)
+                        FocusedWidget.OnCharEntered(activeDiacriticalMark);
                     activeDiacriticalMark = '\0';
                 }
             }
@@ -232,7 +234,8 @@ namespace monoRensaRiaClient.gui
                 else if (c == 'U') c = 'Ù';
                 else
                 {
-                    FocusedWidget.OnCharEntered(activeDiacriticalMark);
+                    if (FocusedWidget != null && FocusedWidget.isEnabled)
+                        FocusedWidget.OnCharEntered(activeDiacriticalMark);
                     activeDiacriticalMark = '\0';
                 }
             }
@@ -250,7 +253,8 @@ namespace monoRensaRiaClient.gui
                 else if (c == 'U') c = 'Û';
                 else
                 {
-                    FocusedWidget.OnCharEntered(activeDiacriticalMark);
+                    if (FocusedWidget != null && FocusedWidget.isEnabled)
+                        FocusedWidget.OnCharEntered(activeDiacriticalMark);
                     activeDiacriticalMark = '\0';
                 }
             }
@@ -262,7 +266,8 @@ namespace monoRensaRiaClient.gui
                 else if (c == 'O') c = 'Õ';
                 else
                 {
-                    FocusedWidget.OnCharEntered(activeDiacriticalMark);
+                    if (FocusedWidget != null && FocusedWidget.isEnabled)
+                        FocusedWidget.OnCharEntered(activeDiacriticalMark);
                     activeDiacriticalMark = '\0';
                 }
             }
@@ -280,7 +285,8 @@ namespace monoRensaRiaClient.gui
                 else if (c == 'U') c = 'Ü';
                 else
                 {
-                    FocusedWidget.OnCharEntered(activeDiacriticalMark);
+                    if (FocusedWidget != null && FocusedWidget.isEnabled)
+                        FocusedWidget.OnCharEntered(activeDiacriticalMark);
                     activeDiacriticalMark = '\0';
                 }
             }
@@ -323,15 +329,15 @@ namespace monoRensaRiaClient.gui
             {
                 this.activeDiacriticalMark = '`';
             }
-            else if (k == Keys.OemOpenBrackets && kbstate.IsKeyDown(Keys.RightShift) && kbstate.IsKeyDown(Keys.LeftShift) && !kbstate.IsKeyDown(Keys.LeftAlt) && !kbstate.IsKeyDown(Keys.RightAlt) && !kbstate.IsKeyDown(Keys.LeftControl) && !kbstate.IsKeyDown(Keys.RightControl))
+            else if (k == Keys.OemOpenBrackets && (kbstate.IsKeyDown(Keys.RightShift) || kbstate.IsKeyDown(Keys.LeftShift)) && !kbstate.IsKeyDown(Keys.LeftAlt) && !kbstate.IsKeyDown(Keys.RightAlt) && !kbstate.IsKeyDown(Keys.LeftControl) && !kbstate.IsKeyDown(Keys.RightControl))
             {
                 this.activeDiacriticalMark = '^';
             }
-            else if (k == Keys.OemSemicolon && kbstate.IsKeyDown(Keys.LeftAlt) && kbstate.IsKeyDown(Keys.RightAlt) && !kbstate.IsKeyDown(Keys.LeftShift) && !kbstate.IsKeyDown(Keys.RightShift) && !kbstate.IsKeyDown(Keys.LeftControl) && !kbstate.IsKeyDown(Keys.RightControl))
+            else if (k == Keys.OemSemicolon && (kbstate.IsKeyDown(Keys.LeftAlt) || kbstate.IsKeyDown(Keys.RightAlt)) && !kbstate.IsKeyDown(Keys.LeftShift) && !kbstate.IsKeyDown(Keys.RightShift) && !kbstate.IsKeyDown(Keys.LeftControl) && !kbstate.IsKeyDown(Keys.RightControl))
             {
                 this.activeDiacriticalMark = '~';
             }
-            else if (k == Keys.OemQuotes && kbstate.IsKeyDown(Keys.LeftShift) && kbstate.IsKeyDown(Keys.RightShift) && !kbstate.IsKeyDown(Keys.LeftAlt) && !kbstate.IsKeyDown(Keys.RightAlt) && !kbstate.IsKeyDown(Keys.LeftControl) && !kbstate.IsKeyDown(Keys.RightControl))
+            else if (k == Keys.OemQuotes && (kbstate.IsKeyDown(Keys.LeftShift) || kbstate.IsKeyDown(Keys.RightShift)) && !kbstate.IsKeyDown(Keys.LeftAlt) && !kbstate.IsKeyDown(Keys.RightAlt) && !kbstate.IsKeyDown(Keys.LeftControl) && !kbstate.IsKeyDown(Keys.RightControl))
             {
                 this.activeDiacriticalMark = '¨';
             }
