@@ -85,8 +85,8 @@ namespace rensaRia.Tests
 				var silent = new TcpListener(IPAddress.Loopback, 0);
 				silent.Start();
 				Global.setManagerParameters("127.0.0.1", (uint)((IPEndPoint)silent.LocalEndpoint).Port, false);
-				RunningClient.XDoTool("windowfocus", "--sync", "%1", "keydown", "Return", "sleep", "0.1", "keyup", "Return", "sleep", "0.3",
-					"keydown", "Return", "sleep", "0.1", "keyup", "Return", "sleep", "0.5");
+				RunningClient.XDoTool("windowfocus", "--sync", "%1", "keydown", "Return", "sleep", "0.3", "keyup", "Return", "sleep", "0.3",
+					"keydown", "Return", "sleep", "0.3", "keyup", "Return", "sleep", "0.5");
 				RunningClient.WaitFor(() => silent.Pending(), 10);
 				using (silent.AcceptTcpClient())
 					Assert.False(silent.Pending());
