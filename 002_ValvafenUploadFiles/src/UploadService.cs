@@ -133,9 +133,9 @@ namespace Valvafen.UploadFiles
                 String errorUrl = "svdportal/upload/error";
                 String logoutUrl = "svdportal/upload/logout";
 
-                // Every page load outcome lands here, including the hidden sign-in POST. While first is
-                // true, a failure only sets firstError so no alert appears before the user asks to
-                // upload. Once first is false, failures alert at once.
+                // Every page load outcome lands here, including the hidden sign-in POST. While first
+                // is true, a failure only sets firstError so no alert appears before the user asks
+                // to upload. Once first is false, failures alert at once.
                 if (dataUrl.AbsoluteString.Contains (errorUrl))
                 {
                     if (first == false) 
